@@ -20,12 +20,12 @@ using SharpDX.WIC;
 using NinjaTrader.Data;
 using NinjaTrader.Gui.Tools;
 using PixelFormat = SharpDX.WIC.PixelFormat;
-using Size = SharpDX.Size;
 using Brush = System.Windows.Media.Brush;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
 using TextAlignment = SharpDX.DirectWrite.TextAlignment;
+using BitmapInterpolationMode = SharpDX.Direct2D1.BitmapInterpolationMode;
 #endregion
 
 //This namespace holds Indicators in this folder and is required. Do not change it. 
@@ -38,6 +38,33 @@ namespace NinjaTrader.NinjaScript.Indicators
 	[CategoryOrder("Misc", 5)]
 	public class PrinoNorTPOProfile : Indicator
 	{
+		public enum tpoProfileSession
+		{
+			Daily,
+			Weekly,
+			Monthly,
+			Yearly,
+			CustomDays
+		}
+
+		public enum tpoVolumeProfilePlotStyles
+		{
+			PercentageSchema,
+			ValueArea
+		}
+
+		public enum tpoProfilePlotStyles
+		{
+			TPOBoxes,
+			ColorBoxes
+		}
+
+		public enum tpoProfileValueAreaPlotStyle
+		{
+			Lines,
+			Histogram
+		}
+
 		#region Variables
 
 		// Wizard generated variables
@@ -166,6 +193,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		public override void OnRenderTargetChanged()
 		{
 			base.OnRenderTargetChanged();
+			InitFontsAndBitmaps();
 		}
 		
 		/// <summary>
@@ -1140,9 +1168,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 						ChartPanel.MouseLeftButtonUp -= ChartPanelOnMouseLeftButtonUp;
                     }
 					
-					// Restores the style saved on load, but only if it was hidden. The saved
-					// values exist only if ChartControl was present at load time.
-					if (!showPriceBars) {
+					// Restores the style saved on load, but only if it was hidden and there is a
+					// chart to restore it on.
+					if (!showPriceBars && ChartBars != null) {
 						ChartBars.Properties.ChartStyle.Stroke.Brush = candleOutline;
 						ChartBars.Properties.ChartStyle.Stroke2.Brush = candleOutline2;
 						ChartBars.Properties.ChartStyle.UpBrush = candleUp;
@@ -1161,12 +1189,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 			if(e.Key == Key.LeftShift || e.Key == Key.RightShift) {
 				shiftDown = true;
 			}
-			// The inner test needs a Ctrl key inside a Shift-key branch. A single key event cannot
-			// be both, so controlDown is never set here.
-			if(e.Key == Key.LeftShift || e.Key == Key.RightShift) {
-				if(e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl) {
-					controlDown = true;
-				}
+			// Tracks Ctrl so that a left click can toggle every profile.
+			if(e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl) {
+				controlDown = true;
 			}
 		}
 		
@@ -1178,10 +1203,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 			if(e.Key == Key.LeftShift || e.Key == Key.RightShift) {
 				shiftDown = false;
 			}
-			if(e.Key == Key.LeftShift || e.Key == Key.RightShift) {
-				if(e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl) {
-					controlDown = false;
-				}
+			if(e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl) {
+				controlDown = false;
 			}
 		}
 	
@@ -2095,7 +2118,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 	            Low = low;
 	            BarCloseTrimmedPrice = close;
 	            LastPrice = close;
-				StartIndex = 0;
+				StartIndex = -1;
 				LastBarIndex = 0;
 				
 				TimeProfiles = new Dictionary<double, TPOPriceLevel>();
@@ -2192,9 +2215,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 				{
 					TimeProfiles[price].Letters.Add(barIndex, symbol);
 					TotalCount++;
-					// Bar index 0 is treated as unset here. A profile whose first letter is on bar
-					// 0 keeps StartIndex 0 and takes it from the next letter instead.
-					if (StartIndex == 0)
+					// StartIndex is -1 until the profile's first letter sets it.
+					if (StartIndex == -1)
 					{
 						StartIndex = barIndex;
 					}

@@ -520,6 +520,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		public override void OnRenderTargetChanged()
 		{
 			base.OnRenderTargetChanged();
+			LoadSponsorBitmap();
 		}
 
 		/// <summary>
@@ -779,14 +780,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 						
 						// Without tick replay, a historical minute bar carries no price-by-price
 						// volume. Its volume is spread evenly over the prices from its low to its
-						// high. Example: a range of 1.00 at a 0.25 tick is 4 ticks, so a volume of
-						// 400 gives 100 per step.
+						// high. Example: a range of 1.00 at a 0.25 tick is 5 prices, so a volume of
+						// 500 gives 100 per step.
 						if (State == State.Historical && IsTickReplays[1] == false)
 						{
-							double totalTickCount = (High[0] - Low[0])/TickSize;
-							// A bar with no range puts all its volume on its single price, which
-							// avoids dividing by zero.
-							double volumePerUpdate = totalTickCount > 0 ? Volume[0]/totalTickCount : Volume[0];
+							double totalTickCount = 1d + (High[0] - Low[0])/TickSize;
+							double volumePerUpdate = Volume[0]/totalTickCount;
 							
 							for(double priceSteps = Low[0]; priceSteps <= High[0]; priceSteps += TickSize)
 							{
@@ -805,7 +804,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 								_profile[_profile.Count - 1].TestMaxVolume(baseprice, atPrice);
 							}
 							_profile[_profile.Count - 1].AddTotalVolume(Volume[0]);
-							_profile[_profile.Count - 1].CalculateValueArea(0.68);
+							_profile[_profile.Count - 1].CalculateValueArea(_valueAreaPercentage * .01);
 
 							_lastVolume = Volume[0];
 							// Hiding the earlier VPOCs is recomputed after every bar, because the
@@ -832,7 +831,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						var atPrice2 = _profile[_profile.Count - 1].Distribution[baseprice2].totalVolume;
 						_profile[_profile.Count - 1].TestMaxVolume(baseprice2, atPrice2);
 						_profile[_profile.Count - 1].AddTotalVolume(Volume[0] - _lastVolume);
-						_profile[_profile.Count - 1].CalculateValueArea(0.68);
+						_profile[_profile.Count - 1].CalculateValueArea(_valueAreaPercentage * .01);
 
 						_lastVolume = Volume[0];
 						
@@ -1360,9 +1359,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 							txtHeight);
 						RenderTarget.FillRectangle(rect1, _negativeBarColor.ToDxBrush(RenderTarget));
 						RenderTarget.DrawRectangle(rect1, deltaBrushDx, _outlineWidth);
-						// maxNegDelta is negative or zero, so this label shows the minus sign
-						// twice.
-						RenderTarget.DrawText("Max Î” = -" + maxNegDelta, txtFormat1, rect1,
+						RenderTarget.DrawText("Max Î” = " + maxNegDelta, txtFormat1, rect1,
 							Brushes.White.ToDxBrush(RenderTarget));
 
 						SharpDX.RectangleF rect2 = new SharpDX.RectangleF(deltaRectX, deltaRectYPercent + txtHeight, deltaRectW,
