@@ -335,8 +335,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 						rect1 = new RectangleF((rightChartMargin + w) - textWidth - 20, topChartMargin + 34, textWidth + 10, textLayout0.Metrics.Height);
 
-						RenderTarget.DrawText(Custom.Resource.QuasaLinText, font0.ToDirectWriteTextFormat(), rect1,
-							Brushes.Goldenrod.ToDxBrush(RenderTarget));
+						using (var textFormat1 = font0.ToDirectWriteTextFormat())
+						using (var textBrush = Brushes.Goldenrod.ToDxBrush(RenderTarget))
+						{
+							RenderTarget.DrawText(Custom.Resource.QuasaLinText, textFormat1, rect1,
+								textBrush);
+						}
 					}
 				}
 
@@ -357,8 +361,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 						rect2 = new RectangleF((rightChartMargin + w) - textWidth - 20, topChartMargin + h - 34,
 							textWidth + 10, textLayout1.Metrics.Height);
 
-						RenderTarget.DrawText(Custom.Resource.CopyRight, font0.ToDirectWriteTextFormat(), rect2,
-							Brushes.Goldenrod.ToDxBrush(RenderTarget));
+						using (var textFormat1 = font0.ToDirectWriteTextFormat())
+						using (var textBrush = Brushes.Goldenrod.ToDxBrush(RenderTarget))
+						{
+							RenderTarget.DrawText(Custom.Resource.CopyRight, textFormat1, rect2,
+								textBrush);
+						}
 					}
 				}
 			}
@@ -1228,6 +1236,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					Print($"Selecting profile {clickDate}");
 				}
 				
+				lock (profiles)
 				foreach (Profile profile in profiles)
 				{
 					if(clickDate >= profile.DateMin && clickDate <= profile.DateMax )
@@ -1246,6 +1255,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             
 			if (controlDown)
 			{
+				lock (profiles)
 				foreach (Profile profile in profiles) {
 					profile.ForceProfile = !profile.ForceProfile;
 				}
@@ -1281,25 +1291,27 @@ namespace NinjaTrader.NinjaScript.Indicators
 			}
 			if (rangePeriod == tpoProfileSession.Weekly)
 			{
-				// Weeks start on Sunday, because DayOfWeek counts Sunday as 0. The end is one
-				// minute before the next Sunday.
+				// Weeks start on Sunday, because DayOfWeek counts Sunday as 0. The end is the last
+				// instant before the next Sunday.
 				dateMin = Time[0].AddDays(-1 * (int)Time[0].DayOfWeek).Date;
-	            dateMax = dateMin.AddDays(7).AddMinutes(-1);
+	            dateMax = dateMin.AddDays(7).AddTicks(-1);
 			}
 			if (rangePeriod == tpoProfileSession.Monthly)
 			{
 				dateMin = new DateTime(Time[0].Year, Time[0].Month, 1);
-	            // December rolls over to January of the next year. One minute is subtracted so the
+	            // December rolls over to January of the next year. One tick is subtracted so the
 	            // end stays inside the month.
-	            dateMax = (dateMin.Month == 12 ? new DateTime(dateMin.Year + 1, 1, 1).Date : new DateTime(dateMin.Year, dateMin.Month + 1, 1)).AddMinutes(-1);
+	            dateMax = (dateMin.Month == 12 ? new DateTime(dateMin.Year + 1, 1, 1).Date : new DateTime(dateMin.Year, dateMin.Month + 1, 1)).AddTicks(-1);
 			}
 			if (rangePeriod == tpoProfileSession.Yearly)
 			{
 				dateMin = new DateTime(Time[0].Year, 1, 1);
-	            dateMax = new DateTime(dateMin.Year + 1, 1, 1).AddMinutes(-1);
+	            dateMax = new DateTime(dateMin.Year + 1, 1, 1).AddTicks(-1);
 			}
 			
-			// Check if current bar part of a past profile, split or new
+			// Check if current bar part of a past profile, split or new. The profiles are changed
+			// under a lock on the list, which OnRender also holds while it draws them.
+			lock (profiles)
 			if (profiles.Count == 0)
 			{
 				profiles.Add(new Profile(dateMin, profileTickSize * TickSize, tpoInitialBalanceDuration, Open[0], High[0], Low[0], Close[0]));
@@ -1339,6 +1351,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			}
 
 			// Primary time frame calcs
+			lock (profiles)
 			if (BarsInProgress == 0)
 			{
 				if (IsFirstTickOfBar)
@@ -1427,6 +1440,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			// Volume comes from the 1-minute series, and profiles are only created in the block
 			// above. Volume arriving before the first profile exists is dropped.
+			lock (profiles)
 			if (BarsInProgress == 1)
 			{
 
@@ -1635,8 +1649,14 @@ namespace NinjaTrader.NinjaScript.Indicators
 			pocAreaBrush.Opacity = tpoValueAreaHistogramOpacity;
 
 			// Works on a snapshot so that OnBarUpdate adding a profile during rendering does not
-			// break the enumeration.
-			List<Profile> renderProfiles = new List<Profile>(profiles);
+			// break the enumeration. OnBarUpdate changes rows and letters under the same lock, so
+			// the profiles are drawn while holding it.
+			List<Profile> renderProfiles;
+			lock (profiles)
+			{
+				renderProfiles = new List<Profile>(profiles);
+			}
+			lock (profiles)
 			foreach (Profile profile in renderProfiles)
 			{
 				float profileStartX = chartControl.GetXByTime(profile.DateMin);
@@ -1693,6 +1713,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 						{
 							break;
 						}
+						letterFormat.Dispose();
+						letterLayout.Dispose();
 						letterFormat = letterFont.ToDirectWriteTextFormat();
 						letterLayout = new TextLayout(Globals.DirectWriteFactory, "V", letterFormat, ChartPanel.W, ChartPanel.H);
 						letterWidth = letterLayout.Metrics.Width + 2f;
@@ -1710,6 +1732,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 						{
 							break;
 						}
+						letterFormat.Dispose();
+						letterLayout.Dispose();
 						letterFormat = letterFont.ToDirectWriteTextFormat();
 						letterLayout = new TextLayout(Globals.DirectWriteFactory, "V", letterFormat, ChartPanel.W, ChartPanel.H);
 						letterWidth = letterLayout.Metrics.Width + 2f;
@@ -1729,6 +1753,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 						{
 							break;
 						}
+						letterFormat.Dispose();
+						letterLayout.Dispose();
 						letterFormat = letterFont.ToDirectWriteTextFormat();
 						letterLayout = new TextLayout(Globals.DirectWriteFactory, "V", letterFormat, ChartPanel.W, ChartPanel.H);
 						letterWidth = letterLayout.Metrics.Width;
@@ -1922,6 +1948,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						SharpDX.Direct2D1.Brush volumeBrush = volumeColor.ToDxBrush(RenderTarget);
 						volumeBrush.Opacity = volumeOpacity;
 						RenderTarget.FillRectangle(volumeRect, volumeBrush);
+						volumeBrush.Dispose();
 					}
 
 					previousBottom = bottom;

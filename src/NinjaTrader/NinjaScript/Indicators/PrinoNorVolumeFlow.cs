@@ -546,7 +546,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 					double upperprice = 0;
 					GetAproximatePrice(e.Price, ref baseprice, ref upperprice);
 
-					// Trades before the first profile exists are dropped.
+					// Trades before the first profile exists are dropped. Buckets change under the
+					// lock that OnRender holds while it draws.
+					lock (_profile)
 					if (_profile.Count > 0)
 					{
 						if (!_profile[_profile.Count - 1].Distribution.ContainsKey(baseprice))
@@ -589,8 +591,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 		private void Cumulvwap(double volume, bool isHistorical)
 		{
 			// The sums restart on the first bar of each session, so the VWAP is anchored to the
-			// session open.
-			if (Bars.IsFirstBarOfSession)
+			// session open. In realtime that bar is updated tick by tick, so only its first tick
+			// restarts them.
+			if (Bars.IsFirstBarOfSession && (isHistorical || IsFirstTickOfBar))
 			{
 				_sumBarsTimesVol = volume;
 				_cumPV = volume * ((High[0] + Low[0] + Close[0]) / 3);
@@ -705,27 +708,29 @@ namespace NinjaTrader.NinjaScript.Indicators
 			}
 			else if (_rangePeriod == ProfilePeriod.Weekly)
 			{
-				// DayOfWeek counts Sunday as 0, so weeks start at Sunday midnight and end one
-				// minute before the next Sunday.
+				// DayOfWeek counts Sunday as 0, so weeks start at Sunday midnight and end at the
+				// last instant before the next Sunday.
 				currentProfileStart = Time[0].AddDays((-1) * (int)Time[0].DayOfWeek).Date;
-				currentProfileEnd = currentProfileStart.AddDays(7).AddMinutes(-1);
+				currentProfileEnd = currentProfileStart.AddDays(7).AddTicks(-1);
 			}
 			else if (_rangePeriod == ProfilePeriod.Monthly)
 			{
 				currentProfileStart = new DateTime(Time[0].Year, Time[0].Month, 1);
-				// December rolls over into January of the next year. The end is the last minute of
+				// December rolls over into January of the next year. The end is the last instant of
 				// the month.
 				currentProfileEnd = (currentProfileStart.Month != 12
 										? new DateTime(currentProfileStart.Year, currentProfileStart.Month + 1, 1)
-										: new DateTime(currentProfileStart.Year + 1, 1, 1).Date).AddMinutes(-1);
+										: new DateTime(currentProfileStart.Year + 1, 1, 1).Date).AddTicks(-1);
 			}
 			else if (_rangePeriod == ProfilePeriod.Yearly)
 			{
 				currentProfileStart = new DateTime(Time[0].Year, 1, 1);
-				currentProfileEnd = new DateTime(currentProfileStart.Year + 1, 1, 1).AddMinutes(-1);
+				currentProfileEnd = new DateTime(currentProfileStart.Year + 1, 1, 1).AddTicks(-1);
 			}
 
-			// Add a new profile if we are at the start of a new profiled period
+			// Add a new profile if we are at the start of a new profiled period. Profiles and
+			// buckets change under a lock on the list, which OnRender also holds while it draws.
+			lock (_profile)
 			if (_profile.Count == 0)
 			{
 				_profile.Add(new Profile(currentProfileStart, _profileTickSize * TickSize));
@@ -756,6 +761,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						_rangePeriod, _profile[_profile.Count - 1].Time, _profile[_profile.Count - 1].TimeEnd));
 			}
 
+			lock (_profile)
 			if (BarsInProgress == 0)
 			{
 				// draw OHLC
@@ -1031,8 +1037,14 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			TextFormat valuesTxtFormat = null;
 			// Rendering works on a snapshot, so a profile added by OnBarUpdate during the loop
-			// does not break the enumeration.
-			var list = new List<Profile>(_profile);
+			// does not break the enumeration. OnBarUpdate and OnMarketData change the buckets
+			// under the same lock, so the profiles are drawn while holding it.
+			List<Profile> list;
+			lock (_profile)
+			{
+				list = new List<Profile>(_profile);
+			}
+			lock (_profile)
 			foreach (Profile profille in list)
 			{
 				int xStart = chartControl.GetXByTime(profille.Time);
@@ -1207,6 +1219,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 											new Point(maximumBarSize + rangeWidth, yBottom));
 										var blendDx = blend.ToDxBrush(RenderTarget);
 										RenderTarget.FillRectangle(r, blendDx);
+										blendDx.Dispose();
 									}
 								}
 
@@ -1237,6 +1250,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 										: distItem.Value.askVolume.ToString(),
 									valuesTxtFormat, txtRight,
 									txtBrshDx);
+								backBrushDx.Dispose();
 							}
 						}
 						prevYTop = yBottom;
@@ -1350,6 +1364,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 							borderSummed = _neutralBarColor;
 
 						var deltaBrushDx = borderSummed.ToDxBrush(RenderTarget);
+						var positiveBrushDx = _positiveBarColor.ToDxBrush(RenderTarget);
+						var negativeBrushDx = _negativeBarColor.ToDxBrush(RenderTarget);
+						var whiteBrushDx = Brushes.White.ToDxBrush(RenderTarget);
 
 						SharpDX.RectangleF rect = new SharpDX.RectangleF(deltaRectX, deltaRectY, deltaRectW, txtHeight);
 						RenderTarget.DrawRectangle(rect, deltaBrushDx, _outlineWidth);
@@ -1357,24 +1374,24 @@ namespace NinjaTrader.NinjaScript.Indicators
 							deltaBrushDx);
 						SharpDX.RectangleF rect1 = new SharpDX.RectangleF(deltaRectX, deltaRectYPercent, deltaRectW,
 							txtHeight);
-						RenderTarget.FillRectangle(rect1, _negativeBarColor.ToDxBrush(RenderTarget));
+						RenderTarget.FillRectangle(rect1, negativeBrushDx);
 						RenderTarget.DrawRectangle(rect1, deltaBrushDx, _outlineWidth);
 						RenderTarget.DrawText("Max Î” = " + maxNegDelta, txtFormat1, rect1,
-							Brushes.White.ToDxBrush(RenderTarget));
+							whiteBrushDx);
 
 						SharpDX.RectangleF rect2 = new SharpDX.RectangleF(deltaRectX, deltaRectYPercent + txtHeight, deltaRectW,
 							txtHeight);
-						RenderTarget.FillRectangle(rect2, _positiveBarColor.ToDxBrush(RenderTarget));
+						RenderTarget.FillRectangle(rect2, positiveBrushDx);
 						RenderTarget.DrawRectangle(rect2, deltaBrushDx, _outlineWidth);
 						RenderTarget.DrawText("Max Î” = " + maxPosDelta, txtFormat1, rect2,
-							Brushes.White.ToDxBrush(RenderTarget));
+							whiteBrushDx);
 
 						SharpDX.RectangleF rect3 = new SharpDX.RectangleF(deltaRectX, deltaRectYPercent + (txtHeight*2), deltaRectW,
 							txtHeight);
 						RenderTarget.FillRectangle(rect3, deltaBrushDx);
 						RenderTarget.DrawRectangle(rect3, deltaBrushDx, _outlineWidth);
 						RenderTarget.DrawText("Î” = " + deltaToPrint.ToString(), txtFormat1, rect3,
-							Brushes.White.ToDxBrush(RenderTarget));
+							whiteBrushDx);
 
 
 						// Delta bar max
@@ -1384,16 +1401,19 @@ namespace NinjaTrader.NinjaScript.Indicators
 							// largest positive and negative delta.
 							var maxDeltaY = chartScale.GetYByValue(maxPosDeltaPrice);
 							RectangleF maxDeltaRect = new RectangleF(xEnd - 10, maxDeltaY - 4, 8, 8);
-							RenderTarget.FillRectangle(maxDeltaRect, _positiveBarColor.ToDxBrush(RenderTarget));
-							RenderTarget.DrawRectangle(maxDeltaRect, Brushes.White.ToDxBrush(RenderTarget), 2);
+							RenderTarget.FillRectangle(maxDeltaRect, positiveBrushDx);
+							RenderTarget.DrawRectangle(maxDeltaRect, whiteBrushDx, 2);
 
 							var maxNegDeltaY = chartScale.GetYByValue(maxNegDeltaPrice);
 							RectangleF maxNegDeltaRect = new RectangleF(xEnd - 10, maxNegDeltaY - 4, 8, 8);
-							RenderTarget.FillRectangle(maxNegDeltaRect, _negativeBarColor.ToDxBrush(RenderTarget));
-							RenderTarget.DrawRectangle(maxNegDeltaRect, Brushes.White.ToDxBrush(RenderTarget), 2);
+							RenderTarget.FillRectangle(maxNegDeltaRect, negativeBrushDx);
+							RenderTarget.DrawRectangle(maxNegDeltaRect, whiteBrushDx, 2);
 						}
 
 						deltaBrushDx.Dispose();
+						positiveBrushDx.Dispose();
+						negativeBrushDx.Dispose();
+						whiteBrushDx.Dispose();
 						txtFormat1.Dispose();
 						totalLayout.Dispose();
 					}
@@ -1639,7 +1659,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 					var rect1 = new SharpDX.RectangleF(right - (150 + 20), top + (34), 150, 30);
 
 					var _txtFormat = new SimpleFont("Courier New", 12);
-					RenderTarget.DrawText("PrinoNor", _txtFormat.ToDirectWriteTextFormat(), rect1, Brushes.Goldenrod.ToDxBrush(RenderTarget));
+					using (var logoTxtFormat = _txtFormat.ToDirectWriteTextFormat())
+					using (var logoBrush = Brushes.Goldenrod.ToDxBrush(RenderTarget))
+						RenderTarget.DrawText("PrinoNor", logoTxtFormat, rect1, logoBrush);
 				}
 
 				var bottom = ChartPanel.Y + ChartPanel.H;
@@ -1660,7 +1682,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 					var rect1 = new SharpDX.RectangleF(right - (150 + 20), bottom - (34), 150, 30);
 
 					var _txtFormat = new SimpleFont("Courier New", 12);
-					RenderTarget.DrawText("PrinoNor", _txtFormat.ToDirectWriteTextFormat(), rect1, Brushes.Goldenrod.ToDxBrush(RenderTarget));
+					using (var logoTxtFormat = _txtFormat.ToDirectWriteTextFormat())
+					using (var logoBrush = Brushes.Goldenrod.ToDxBrush(RenderTarget))
+						RenderTarget.DrawText("PrinoNor", logoTxtFormat, rect1, logoBrush);
 				}
 			}
 			catch (Exception)
