@@ -112,7 +112,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			public double ValueAreaLow;
 			private double _valueAreaVol;
 			private readonly double tickSize;
-			public bool DisplayProfile;
+			public bool DisplayVPOC;
 
 			public Profile(DateTime time, double tickSize)
 			{
@@ -142,7 +142,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			/// MaxVolumePrice + n * tickSize can miss through floating-point drift. This returns
 			/// the first key closer than one bucket, or 0 when none is near.
 			/// </summary>
-			private double getAproximateDistPrice(double price)
+			private double getApproximateDistPrice(double price)
 			{
 				foreach (var distItem in Distribution)
 				{
@@ -178,8 +178,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// takes.
 				while (executed <= TotalVolume * valueAreaPercentage)
 				{
-					double nextUpperPrice = getAproximateDistPrice(MaxVolumePrice + upperPointer * tickSize);
-					double nextLowerPrice = getAproximateDistPrice(MaxVolumePrice - lowerPointer * tickSize);
+					double nextUpperPrice = getApproximateDistPrice(MaxVolumePrice + upperPointer * tickSize);
+					double nextLowerPrice = getApproximateDistPrice(MaxVolumePrice - lowerPointer * tickSize);
 					// A lookup that found nothing returns 0, which counts as present only if the
 					// profile holds a bucket keyed 0.
 					if (Distribution.ContainsKey(nextUpperPrice) && Distribution.ContainsKey(nextLowerPrice))
@@ -292,17 +292,17 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 		#region Variables
 		// Plots
-		private const int ICHIMOKU_SERIES_VWAP = 0;
-		private const int ICHIMOKU_SERIES_P1 = 1;
-		private const int ICHIMOKU_SERIES_N1 = 2;
-		private const int ICHIMOKU_SERIES_P2 = 3;
-		private const int ICHIMOKU_SERIES_N2 = 4;
+		private const int VWAP_SERIES = 0;
+		private const int STD_P1_SERIES = 1;
+		private const int STD_N1_SERIES = 2;
+		private const int STD_P2_SERIES = 3;
+		private const int STD_N2_SERIES = 4;
 
 		private const int LogoWidth = 141;
 		private const int LogoHeight = 45;
 
 		private int _profileTickSize = 50;
-		private Bitmap bmpLoaded;
+		private Bitmap bmpLogo;
 		private Bitmap bmpSponsor;
 		private ProfilePeriod _rangePeriod;
 		private Brush _closePriceMarkerColor;
@@ -349,8 +349,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 
 		private bool _debug;
-		private bool _initWaterMarkAdded;
-		private VolumeProfilePlotStyles _volmePlotStyle;
+		private bool _isLoaded;
+		private VolumeProfilePlotStyles _volumePlotStyle;
 		private double _valueAreaPercentage;
 		private bool _valueArea;
 		private float _volumeOpacity;
@@ -408,7 +408,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			_totalNumbersShift = 10;
 			_totalNumbersFont = new SimpleFont("Courier New", 11) { Bold = true };
 			_showVolumeBars = true;
-			_volmePlotStyle = VolumeProfilePlotStyles.ValueArea;
+			_volumePlotStyle = VolumeProfilePlotStyles.ValueArea;
 			_valueAreaPercentage = 68;
 			_valueArea = true;
 			_valueAreaColor = Brushes.PaleGreen;
@@ -439,7 +439,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		}
 
 		/// <summary>
-		/// Adds plots in the same order as the ICHIMOKU_SERIES indices, which the Plot properties
+		/// Adds plots in the same order as the *_SERIES indices, which the Plot properties
 		/// read by index.
 		/// </summary>
 		protected override void OnStateChange()
@@ -474,7 +474,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			else if (State == State.Historical)
 			{
 				SetZOrder(-1);
-				if (!_initWaterMarkAdded )
+				if (!_isLoaded )
 				{
 					if (ChartControl != null)
 					{
@@ -500,10 +500,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 					}
 					// Guards against doing the capture twice. A second capture would save the
 					// transparent brushes in place of the real ones.
-					_initWaterMarkAdded = true;
+					_isLoaded = true;
 				}
 			}
-			else if (State == State.Terminated && _initWaterMarkAdded && !_showPriceBars && ChartBars != null)
+			else if (State == State.Terminated && _isLoaded && !_showPriceBars && ChartBars != null)
 			{
 				ChartBars.Properties.ChartStyle.Stroke.Brush = _strokeColor;
 				ChartBars.Properties.ChartStyle.Stroke2.Brush = _stroke2Color;
@@ -544,7 +544,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				{
 					double baseprice = 0;
 					double upperprice = 0;
-					GetAproximatePrice(e.Price, ref baseprice, ref upperprice);
+					GetApproximatePrice(e.Price, ref baseprice, ref upperprice);
 
 					// Trades before the first profile exists are dropped. Buckets change under the
 					// lock that OnRender holds while it draws.
@@ -799,7 +799,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 								double upperprice = 0;
 								// Each tick step is snapped to its bucket, so several steps can
 								// add into the same bucket.
-								GetAproximatePrice(priceSteps, ref baseprice, ref upperprice);
+								GetApproximatePrice(priceSteps, ref baseprice, ref upperprice);
 								if (!_profile[_profile.Count - 1].Distribution.ContainsKey(baseprice))
 								{
 									_profile[_profile.Count - 1].Distribution.Add(baseprice, new VolumeAtPrice());
@@ -815,7 +815,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 							_lastVolume = Volume[0];
 							// Hiding the earlier VPOCs is recomputed after every bar, because the
 							// newest profile's high and low keep changing.
-							SetLastProfileIfNeeded(_profile.Count - 1);
+							UpdateDisplayedVPOCs(_profile.Count - 1);
 							return;
 						}
 
@@ -827,7 +827,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						
 						double baseprice2 = 0;
 						double upperprice2 = 0;
-						GetAproximatePrice(Close[0], ref baseprice2, ref upperprice2);
+						GetApproximatePrice(Close[0], ref baseprice2, ref upperprice2);
 						if (!_profile[_profile.Count - 1].Distribution.ContainsKey(baseprice2))
 						{
 							_profile[_profile.Count - 1].Distribution.Add(baseprice2, new VolumeAtPrice());
@@ -844,7 +844,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						// The hiding pass runs only for a positive bucket price.
 						if(baseprice2 > 0)
 						{
-							SetLastProfileIfNeeded(_profile.Count - 1);
+							UpdateDisplayedVPOCs(_profile.Count - 1);
 						}
 						return;
 					}
@@ -895,7 +895,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			double baseprice = 0;
 			double upperprice = 0;
-			GetAproximatePrice(Close[0], ref baseprice, ref upperprice);
+			GetApproximatePrice(Close[0], ref baseprice, ref upperprice);
 
 
 			if (_profile.Count > 0)
@@ -924,20 +924,20 @@ namespace NinjaTrader.NinjaScript.Indicators
 		/// Marks an earlier profile's VPOC for drawing only while no later profile has traded
 		/// through that price. A VPOC within any later profile's low to high is hidden.
 		/// </summary>
-		private void SetLastProfileIfNeeded(int last)
+		private void UpdateDisplayedVPOCs(int last)
 		{
 			// Profiles up to, but not including, the index passed in are tested, so the newest
 			// profile's own flag is left as it is.
 			for (int i = 0; i < last; i++)
 			{
-				_profile[i].DisplayProfile = true;
+				_profile[i].DisplayVPOC = true;
 				for (int j = i + 1; j < _profile.Count; j++)
 				{
 					if (_profile[i].MaxVolumePrice <= _profile[j].High)
 					{
 						if (_profile[i].MaxVolumePrice >= _profile[j].Low)
 						{
-							_profile[i].DisplayProfile = false;
+							_profile[i].DisplayVPOC = false;
 							break;
 						}
 					}
@@ -950,7 +950,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		/// receives the upper edge and the second the lower edge. Example: tick 0.25 and size 50
 		/// give roundTo 12.5, so 4003.25 gives 4012.5 and 4000.
 		/// </summary>
-		private void GetAproximatePrice(double price, ref double top, ref double bottom)
+		private void GetApproximatePrice(double price, ref double top, ref double bottom)
 		{
 			double roundTo = _profileTickSize * TickSize;
 			// A price exactly on a grid line is taken as the top of the bucket below it. With
@@ -1031,9 +1031,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			var tpoVAStroke = new Stroke(_valueAreaColor, _tpoValueAreaLineStyle, _tpoValueAreaLineWidth) { RenderTarget = RenderTarget };
 
-			var _txtFormat = _vaLabelsFont.ToDirectWriteTextFormat();
-			_txtFormat.TextAlignment = TextAlignment.Center;
-			_txtFormat.ParagraphAlignment = ParagraphAlignment.Center;
+			var vaTxtFormat = _vaLabelsFont.ToDirectWriteTextFormat();
+			vaTxtFormat.TextAlignment = TextAlignment.Center;
+			vaTxtFormat.ParagraphAlignment = ParagraphAlignment.Center;
 
 			TextFormat valuesTxtFormat = null;
 			// Rendering works on a snapshot, so a profile added by OnBarUpdate during the loop
@@ -1045,10 +1045,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 				list = new List<Profile>(_profile);
 			}
 			lock (_profile)
-			foreach (Profile profille in list)
+			foreach (Profile profile in list)
 			{
-				int xStart = chartControl.GetXByTime(profille.Time);
-				int xEnd = chartControl.GetXByTime(profille.TimeEnd);
+				int xStart = chartControl.GetXByTime(profile.Time);
+				int xEnd = chartControl.GetXByTime(profile.TimeEnd);
 
 				// Skips profiles lying wholly off the visible panel width.
 				if (xEnd >= 0 && xStart <= ChartPanel.W)
@@ -1060,8 +1060,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 					// Largest single bid or ask volume across buckets. It scales both histogram
 					// sides, so the longest side fills the full half-width.
 					double maxDelta = double.MinValue;
-					double maxProfileVolume = profille.MaxVolume;
-					double highestPrice = profille.High;
+					double maxProfileVolume = profile.MaxVolume;
+					double highestPrice = profile.High;
 
 					long maxPosDelta = 0;
 					long maxNegDelta = 0;
@@ -1071,7 +1071,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 					// A first pass over the buckets collects the scale factors and totals that the
 					// drawing pass below needs.
-					foreach (var distItem in profille.Distribution.OrderByDescending(dist => dist.Key))
+					foreach (var distItem in profile.Distribution.OrderByDescending(dist => dist.Key))
 					{
 						if (distItem.Value.bidVolume + distItem.Value.askVolume > maxVolume)
 						{
@@ -1102,21 +1102,21 @@ namespace NinjaTrader.NinjaScript.Indicators
 					// + 150 and at most 45 px per side.
 					float rangeThird = (xEnd - xStart) / 3f;
 					float xStartRange = xStart;
-					float maximumBarSize = xStart + rangeThird + rangeThird / 2;
+					float histogramCenterX = xStart + rangeThird + rangeThird / 2;
 					float rangeWidth = rangeThird / 2 - 5;
 					float prevYTop = 0;
 
 					// Without volume bars, the bid/ask block centres at the middle of the span.
 					if (!(_showVolumeBars))
-						maximumBarSize = xStart + (xEnd - xStart) / 2f;
+						histogramCenterX = xStart + (xEnd - xStart) / 2f;
 
 					float priceGridOpacity = 0.06f;
 
-					foreach (var distItem in profille.Distribution.OrderByDescending(dist => dist.Key))
+					foreach (var distItem in profile.Distribution.OrderByDescending(dist => dist.Key))
 					{
 						double maxPrice1 = 0;
 						double minPrice1 = 0;
-						GetAproximatePrice(distItem.Key, ref maxPrice1, ref minPrice1);
+						GetApproximatePrice(distItem.Key, ref maxPrice1, ref minPrice1);
 
 						// Buckets are drawn in descending price, so yTop grows down the screen row
 						// by row.
@@ -1144,10 +1144,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 							// value area, and the rest. The percentage style bands by the share of
 							// the largest bucket. Example: with the 90/70/50 defaults, a bucket at
 							// 75% of the maximum takes the third colour.
-							if (_volmePlotStyle == VolumeProfilePlotStyles.ValueArea)
+							if (_volumePlotStyle == VolumeProfilePlotStyles.ValueArea)
 								rangeColor =
 									distItem.Value.totalVolume == maxProfileVolume ? _highestVolumeColor :
-									(distItem.Key >= profille.ValueAreaLow && distItem.Key <= profille.ValueAreaHigh) ? _secondVolumeRangeColor : _fifthVolumeRangeColor;
+									(distItem.Key >= profile.ValueAreaLow && distItem.Key <= profile.ValueAreaHigh) ? _secondVolumeRangeColor : _fifthVolumeRangeColor;
 							else
 								rangeColor =
 									distItem.Value.totalVolume == maxProfileVolume ? _highestVolumeColor :
@@ -1173,7 +1173,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 							{
 								// Volume Bid
 								var bidWidth = (rangeThird/2 - 5)*(float) (distItem.Value.bidVolume/maxDelta);
-								var r = new RectangleF(maximumBarSize - bidWidth, yTop, bidWidth, yBottom - yTop);
+								var r = new RectangleF(histogramCenterX - bidWidth, yTop, bidWidth, yBottom - yTop);
 								RenderTarget.FillRectangle(r, bidBrshDx);
 
 								var bidStrokeBrush = _bidColor.ToDxBrush(RenderTarget);
@@ -1183,7 +1183,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 								// Volume ask
 								var askWidth = (rangeThird/2 - 5)*(float) (distItem.Value.askVolume/maxDelta);
-								r = new RectangleF(maximumBarSize, yTop, askWidth, yBottom - yTop);
+								r = new RectangleF(histogramCenterX, yTop, askWidth, yBottom - yTop);
 								RenderTarget.FillRectangle(r, askBrshDx);
 
 								var askStrokeBrush = _askColor.ToDxBrush(RenderTarget);
@@ -1194,10 +1194,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 							// Values
 							else if (_displayMode == Display.Values)
 							{
-								Brush barBrush = profille.Open <= profille.Close ? _positiveBarColor : _negativeBarColor;
+								Brush barBrush = profile.Open <= profile.Close ? _positiveBarColor : _negativeBarColor;
 
 								var backBrushDx = barBrush.ToDxBrush(RenderTarget);
-								var r = new RectangleF(maximumBarSize - rangeWidth, yTop, rangeWidth*2, yBottom - yTop);
+								var r = new RectangleF(histogramCenterX - rangeWidth, yTop, rangeWidth*2, yBottom - yTop);
 
 								// The bucket with the largest bid+ask volume gets the POC fill.
 								// Buckets within the profile's open-close body get a gradient into
@@ -1207,16 +1207,16 @@ namespace NinjaTrader.NinjaScript.Indicators
 									RenderTarget.DrawRectangle(r, backBrushDx, _outlineWidth);
 									RenderTarget.FillRectangle(r, pocBrshDx);
 								}
-								else if (BarsArray[0].Instrument.MasterInstrument.Compare(maxPrice1, Math.Min(profille.Open, profille.Close)) >= 0)
+								else if (BarsArray[0].Instrument.MasterInstrument.Compare(maxPrice1, Math.Min(profile.Open, profile.Close)) >= 0)
 								{
-									if (BarsArray[0].Instrument.MasterInstrument.Compare(minPrice1, Math.Max(profille.Open, profille.Close)) <= 0)
+									if (BarsArray[0].Instrument.MasterInstrument.Compare(minPrice1, Math.Max(profile.Open, profile.Close)) <= 0)
 									{
 										RenderTarget.DrawRectangle(r, backBrushDx, _outlineWidth);
 										// The casts assume the chart background and the bar brush
 										// are solid colour brushes.
 										var blend = new System.Windows.Media.LinearGradientBrush(((System.Windows.Media.SolidColorBrush)chartControl.Background).Color,
-											((System.Windows.Media.SolidColorBrush)barBrush).Color, new Point(maximumBarSize - rangeWidth, yBottom),
-											new Point(maximumBarSize + rangeWidth, yBottom));
+											((System.Windows.Media.SolidColorBrush)barBrush).Color, new Point(histogramCenterX - rangeWidth, yBottom),
+											new Point(histogramCenterX + rangeWidth, yBottom));
 										var blendDx = blend.ToDxBrush(RenderTarget);
 										RenderTarget.FillRectangle(r, blendDx);
 										blendDx.Dispose();
@@ -1233,7 +1233,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 									valuesTxtFormat.ParagraphAlignment = ParagraphAlignment.Center;
 								}
 
-								var txtLeft = new SharpDX.RectangleF((maximumBarSize - rangeWidth),
+								var txtLeft = new SharpDX.RectangleF((histogramCenterX - rangeWidth),
 									yTop, rangeWidth, yBottom - yTop);
 								// With lots enabled, integer division drops any remainder.
 								// Example: 160 at lot size 75 shows 2.
@@ -1242,7 +1242,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 										: distItem.Value.bidVolume.ToString(),
 									valuesTxtFormat, txtLeft, txtBrshDx);
 
-								var txtRight = new SharpDX.RectangleF(maximumBarSize,
+								var txtRight = new SharpDX.RectangleF(histogramCenterX,
 									yTop, rangeWidth, yBottom - yTop);
 								RenderTarget.DrawText(
 									_showInLots
@@ -1262,35 +1262,35 @@ namespace NinjaTrader.NinjaScript.Indicators
 					if (_valueArea)
 					{
 						// Draw top/bottom lines
-						int yPriceTop = chartScale.GetYByValue(profille.ValueAreaHigh);
-						int yPriceBottom = chartScale.GetYByValue(profille.ValueAreaLow);
+						int yPriceTop = chartScale.GetYByValue(profile.ValueAreaHigh);
+						int yPriceBottom = chartScale.GetYByValue(profile.ValueAreaLow);
 						var x = new Vector2(xStart, yPriceTop);
 						var x1 = new Vector2(xStart, yPriceBottom);
 						RenderTarget.DrawLine(x, x1, tpoVAStroke.BrushDX, tpoVAStroke.Width, tpoVAStroke.StrokeStyle);
 
 						var brush = _valueAreaColor.ToDxBrush(RenderTarget);
 						string text = string.Format("VA High: {0}",
-							Instrument.MasterInstrument.FormatPrice(profille.ValueAreaHigh, true));
+							Instrument.MasterInstrument.FormatPrice(profile.ValueAreaHigh, true));
 						var vaText = new SharpDX.DirectWrite.TextLayout(NinjaTrader.Core.Globals.DirectWriteFactory, text,
-							_txtFormat, ChartPanel.W, ChartPanel.H);
+							vaTxtFormat, ChartPanel.W, ChartPanel.H);
 						var txtWidth = vaText.Metrics.Width;
 						var txtHeight = vaText.Metrics.Height;
 
 						var txt = new SharpDX.RectangleF(xStart - 5 - txtWidth, yPriceTop - (txtHeight/2), txtWidth,
 							txtHeight);
-						RenderTarget.DrawText(text, _txtFormat, txt, brush);
+						RenderTarget.DrawText(text, vaTxtFormat, txt, brush);
 						vaText.Dispose();
 
 						string text1 = string.Format("VA Low: {0}",
-							Instrument.MasterInstrument.FormatPrice(profille.ValueAreaLow, true));
+							Instrument.MasterInstrument.FormatPrice(profile.ValueAreaLow, true));
 						var vaText1 = new SharpDX.DirectWrite.TextLayout(NinjaTrader.Core.Globals.DirectWriteFactory,
-							text1, _txtFormat, ChartPanel.W, ChartPanel.H);
+							text1, vaTxtFormat, ChartPanel.W, ChartPanel.H);
 						var txtWidth1 = vaText1.Metrics.Width;
 						var txtHeight1 = vaText1.Metrics.Height;
 
 						var txt1 = new SharpDX.RectangleF(xStart - 5 - txtWidth1, yPriceBottom - (txtHeight1/2), txtWidth1,
 							txtHeight1);
-						RenderTarget.DrawText(text1, _txtFormat, txt1, brush);
+						RenderTarget.DrawText(text1, vaTxtFormat, txt1, brush);
 						vaText1.Dispose();
 
 
@@ -1299,8 +1299,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 						tpoVpTxtFormat.ParagraphAlignment = ParagraphAlignment.Center;
 
 						// Draw VPOC
-						int yPriceVPOC = chartScale.GetYByValue(profille.MaxVolumePrice);
-						string text2 = string.Format("VPOC: {0}", Instrument.MasterInstrument.FormatPrice(profille.MaxVolumePrice, true));
+						int yPriceVPOC = chartScale.GetYByValue(profile.MaxVolumePrice);
+						string text2 = string.Format("VPOC: {0}", Instrument.MasterInstrument.FormatPrice(profile.MaxVolumePrice, true));
 						var vaText2 = new SharpDX.DirectWrite.TextLayout(NinjaTrader.Core.Globals.DirectWriteFactory, text2,
 							tpoVpTxtFormat, ChartPanel.W, ChartPanel.H);
 						var txtWidth2 = vaText2.Metrics.Width;
@@ -1348,7 +1348,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						var txtHeight = totalLayout.Metrics.Height + 10;
 						var yPos = ((chartScale.GetYByValue(highestPrice) +
 									chartScale.GetYByValue(highestPrice + _profileTickSize*TickSize))/2);
-						var deltaRectX = maximumBarSize - (rangeWidth*2);
+						var deltaRectX = histogramCenterX - (rangeWidth*2);
 						var deltaRectY = yPos - _totalNumbersShift - 4*txtHeight;
 						var deltaRectYPercent = yPos - _totalNumbersShift - 3*txtHeight;
 						float deltaRectW = (rangeWidth*3);
@@ -1356,9 +1356,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 						Brush borderSummed;
 						// The border is positive or negative only when the candle direction and
 						// the net delta agree; otherwise it is neutral.
-						if (profille.Open < profille.Close && deltaToPrint > 0)
+						if (profile.Open < profile.Close && deltaToPrint > 0)
 							borderSummed = _positiveBarColor;
-						else if (profille.Open > profille.Close && deltaToPrint < 0)
+						else if (profile.Open > profile.Close && deltaToPrint < 0)
 							borderSummed = _negativeBarColor;
 						else
 							borderSummed = _neutralBarColor;
@@ -1425,9 +1425,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 					{
 						// Only the newest profile draws the close line, and it extends to the
 						// right edge of the panel.
-						if (profille.IsLastProfile)
+						if (profile.IsLastProfile)
 						{
-							int yClose = chartScale.GetYByValue(profille.Close);
+							int yClose = chartScale.GetYByValue(profile.Close);
 							var x = new Vector2(xStart, yClose);
 							var x1 = new Vector2(ChartPanel.W, yClose);
 							var markerStroke = new Stroke(_closePriceMarkerColor, DashStyleHelper.Solid, 1) { RenderTarget = RenderTarget };
@@ -1451,23 +1451,23 @@ namespace NinjaTrader.NinjaScript.Indicators
 				txtFormat.TextAlignment = TextAlignment.Center;
 				txtFormat.ParagraphAlignment = ParagraphAlignment.Center;
 
-				foreach (Profile profille in list)
+				foreach (Profile profile in list)
 				{
-					if (profille.DisplayProfile)
+					if (profile.DisplayVPOC)
 					{
 						// Max volume
-						float yPriceMaxVolume = chartScale.GetYByValue(profille.MaxVolumePrice);
+						float yPriceMaxVolume = chartScale.GetYByValue(profile.MaxVolumePrice);
 						// Lines whose price is above or below the visible panel are skipped.
 						if (!(yPriceMaxVolume < 0) && !(yPriceMaxVolume > ChartPanel.H))
 						{
-							float x = chartControl.GetXByTime(profille.TimeEnd);
+							float x = chartControl.GetXByTime(profile.TimeEnd);
 							if (x < 0)
 								x = 0;
 							var xy = new Vector2(x, yPriceMaxVolume);
 							var xy1 = new Vector2(ChartPanel.W, yPriceMaxVolume);
 							RenderTarget.DrawLine(xy, xy1, stroke.BrushDX, stroke.Width, stroke.StrokeStyle);
-							var text = string.Format("{0} {1}", profille.MaxVolumePrice,
-								profille.Time.ToShortDateString());
+							var text = string.Format("{0} {1}", profile.MaxVolumePrice,
+								profile.Time.ToShortDateString());
 
 							var labelLayout = new SharpDX.DirectWrite.TextLayout(NinjaTrader.Core.Globals.DirectWriteFactory, text,
 								txtFormat, ChartPanel.W, ChartPanel.H);
@@ -1496,7 +1496,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			if (valuesTxtFormat != null)
 				valuesTxtFormat.Dispose();
 
-			_txtFormat.Dispose();
+			vaTxtFormat.Dispose();
 		}
 
 		#endregion
@@ -1505,8 +1505,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 		private void DisposeBitmaps()
 		{
-			if (bmpLoaded != null)
-				bmpLoaded.Dispose();
+			if (bmpLogo != null)
+				bmpLogo.Dispose();
 
 			if (bmpSponsor != null)
 				bmpSponsor.Dispose();
@@ -1641,25 +1641,22 @@ namespace NinjaTrader.NinjaScript.Indicators
 				var top = ChartPanel.Y;
 				var right = ChartPanel.X + ChartPanel.W;
 
-				int bmpWidth = LogoWidth;
-				int bmpHeight = LogoHeight;
-
 				SharpDX.RectangleF rect =
-					new SharpDX.RectangleF(right - bmpWidth - 50, top + (10), bmpWidth, bmpHeight);
+					new SharpDX.RectangleF(right - LogoWidth - 50, top + (10), LogoWidth, LogoHeight);
 
 				BitmapInterpolationMode bitmapInterpolationMode = BitmapInterpolationMode.Linear;
 				const float opacity = 1.0f;
 
-				if (bmpLoaded != null)
+				if (bmpLogo != null)
 				{
-					RenderTarget.DrawBitmap(bmpLoaded, rect, opacity, bitmapInterpolationMode);
+					RenderTarget.DrawBitmap(bmpLogo, rect, opacity, bitmapInterpolationMode);
 				}
 				else
 				{
 					var rect1 = new SharpDX.RectangleF(right - (150 + 20), top + (34), 150, 30);
 
-					var _txtFormat = new SimpleFont("Courier New", 12);
-					using (var logoTxtFormat = _txtFormat.ToDirectWriteTextFormat())
+					var logoFont = new SimpleFont("Courier New", 12);
+					using (var logoTxtFormat = logoFont.ToDirectWriteTextFormat())
 					using (var logoBrush = Brushes.Goldenrod.ToDxBrush(RenderTarget))
 						RenderTarget.DrawText("PrinoNor", logoTxtFormat, rect1, logoBrush);
 				}
@@ -1681,8 +1678,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 				{
 					var rect1 = new SharpDX.RectangleF(right - (150 + 20), bottom - (34), 150, 30);
 
-					var _txtFormat = new SimpleFont("Courier New", 12);
-					using (var logoTxtFormat = _txtFormat.ToDirectWriteTextFormat())
+					var logoFont = new SimpleFont("Courier New", 12);
+					using (var logoTxtFormat = logoFont.ToDirectWriteTextFormat())
 					using (var logoBrush = Brushes.Goldenrod.ToDxBrush(RenderTarget))
 						RenderTarget.DrawText("PrinoNor", logoTxtFormat, rect1, logoBrush);
 				}
@@ -1716,7 +1713,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		#region Properties
 
 		/// <summary>
-		/// Bucket height in ticks. At least 1 is required, because GetAproximatePrice divides by
+		/// Bucket height in ticks. At least 1 is required, because GetApproximatePrice divides by
 		/// it.
 		/// </summary>
 		[Range(1, int.MaxValue), Display(GroupName = "General", Name = "Profile Tick Size", Order = 2)]
@@ -1973,8 +1970,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 		[Display(GroupName = "Volume Profile", Name = "Plot Style", Order = 1)]
 		public VolumeProfilePlotStyles VolumeProfilePlotStyle
 		{
-			get { return _volmePlotStyle; }
-			set { _volmePlotStyle = value; }
+			get { return _volumePlotStyle; }
+			set { _volumePlotStyle = value; }
 		}
 
 		/// <summary>
@@ -2234,31 +2231,31 @@ namespace NinjaTrader.NinjaScript.Indicators
 		[Browsable(false), XmlIgnore]
 		public Series<double> PlotVWAP
 		{
-			get { return Values[ICHIMOKU_SERIES_VWAP]; }
+			get { return Values[VWAP_SERIES]; }
 		}
 
 		[XmlIgnore, Browsable(false)]
 		public Series<double> PlotStdP1
 		{
-			get { return Values[ICHIMOKU_SERIES_P1]; }
+			get { return Values[STD_P1_SERIES]; }
 		}
 
 		[XmlIgnore, Browsable(false)]
 		public Series<double> PlotStdN1
 		{
-			get { return Values[ICHIMOKU_SERIES_N1]; }
+			get { return Values[STD_N1_SERIES]; }
 		}
 
 		[XmlIgnore, Browsable(false)]
 		public Series<double> PlotStdP2
 		{
-			get { return Values[ICHIMOKU_SERIES_P2]; }
+			get { return Values[STD_P2_SERIES]; }
 		}
 
 		[XmlIgnore, Browsable(false)]
 		public Series<double> PlotStdN2
 		{
-			get { return Values[ICHIMOKU_SERIES_N2]; }
+			get { return Values[STD_N2_SERIES]; }
 		}
 		#endregion
 
