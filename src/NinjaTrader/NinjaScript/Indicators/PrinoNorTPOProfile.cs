@@ -242,7 +242,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				}
 				stream = assembly.GetManifestResourceStream(resourceName);
 			}
-			catch (Exception y)
+			catch (Exception)
 			{
 				return null;
 			}
@@ -309,13 +309,13 @@ namespace NinjaTrader.NinjaScript.Indicators
 			try
 			{
 				int topChartMargin = ChartPanel.Y;
-				int rightChartMargin = ChartPanel.X;
+				int leftChartMargin = ChartPanel.X;
 				float w = ChartPanel.W;
 				float h = ChartPanel.H;
 			
 				// Anchored to the right edge of the panel, 50 px in from the edge and 10 px below
 				// the top, at the fontWidth by fontHeight size.
-				SharpDX.RectangleF rectEmoji1 = new SharpDX.RectangleF((rightChartMargin + w) - fontWidth - 50, topChartMargin + 10, fontWidth, fontHeight);
+				SharpDX.RectangleF rectEmoji1 = new SharpDX.RectangleF((leftChartMargin + w) - fontWidth - 50, topChartMargin + 10, fontWidth, fontHeight);
 				SharpDX.RectangleF rect1;
 				SharpDX.RectangleF rect2;
 				BitmapInterpolationMode im = BitmapInterpolationMode.Linear;
@@ -333,7 +333,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					{
 						float textWidth = textLayout0.Metrics.Width;
 
-						rect1 = new RectangleF((rightChartMargin + w) - textWidth - 20, topChartMargin + 34, textWidth + 10, textLayout0.Metrics.Height);
+						rect1 = new RectangleF((leftChartMargin + w) - textWidth - 20, topChartMargin + 34, textWidth + 10, textLayout0.Metrics.Height);
 
 						using (var textFormat1 = font0.ToDirectWriteTextFormat())
 						using (var textBrush = Brushes.Goldenrod.ToDxBrush(RenderTarget))
@@ -348,7 +348,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				{
 					int width = 112;
 					int height = 20;
-					SharpDX.RectangleF rect = new SharpDX.RectangleF((rightChartMargin + w) - width - 25, topChartMargin + h - height -5, width,
+					SharpDX.RectangleF rect = new SharpDX.RectangleF((leftChartMargin + w) - width - 25, topChartMargin + h - height -5, width,
 							height);
 					RenderTarget.DrawBitmap(bitmapCopyrightEmoji, rect, op, im);
 				}
@@ -358,7 +358,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					{
 						float textWidth = textLayout1.Metrics.Width;
 
-						rect2 = new RectangleF((rightChartMargin + w) - textWidth - 20, topChartMargin + h - 34,
+						rect2 = new RectangleF((leftChartMargin + w) - textWidth - 20, topChartMargin + h - 34,
 							textWidth + 10, textLayout1.Metrics.Height);
 
 						using (var textFormat1 = font0.ToDirectWriteTextFormat())
@@ -370,7 +370,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					}
 				}
 			}
-			catch(Exception e)
+			catch(Exception)
 			{
 				Print(Custom.Resource.QuasaLinText);
 			}
@@ -1383,7 +1383,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					profiles[profiles.Count-1].setAVG(CurrentBar, (High[0] + Low[0]) / 2);
 					// Passing Count - 1 re-checks every earlier profile against all the later
 					// ones, including the newest one, which is still growing.
-					RecalculatedAvailableProfilesForSelectedRange(profiles.Count-1);
+					UpdateNakedPOCs(profiles.Count-1);
 					return;
 				}
 
@@ -1428,7 +1428,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// iteration runs, because the loop bound includes the close.
 				if(trimmedTickPrint > 0)
 				{
-					RecalculatedAvailableProfilesForSelectedRange(profiles.Count-1);
+					UpdateNakedPOCs(profiles.Count-1);
 				}
 
 				profiles[profiles.Count-1].calculateValueArea(tpoValueAreaPercentage * .01);
@@ -1491,7 +1491,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		/// A POC stays naked until a later profile's bucketed range covers its price. Only profiles
 		/// before profileCount are re-evaluated.
 		/// </summary>
-		private void RecalculatedAvailableProfilesForSelectedRange(int profileCount){
+		private void UpdateNakedPOCs(int profileCount){
 			for (var index = 0; index < profileCount; index++)
 			{
 				var profile = profiles[index];
@@ -1920,10 +1920,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 						}
 						SharpDX.RectangleF volumeRect = new SharpDX.RectangleF(volumeStartX, top, volumeWidth, boxHeight);
 						Brush volumeColor = fifthVolumeRangeColor;
-						// Plot style 0 colours rows by volume as a share of the maximum, using the
+						// The percentage schema colours rows by volume as a share of the maximum, using the
 						// configured thresholds from highest down. Otherwise it colours by VPOC
 						// and volume value area.
-						if (volumeProfilePlotStyle == 0)
+						if (volumeProfilePlotStyle == tpoVolumeProfilePlotStyles.PercentageSchema)
 						{
 							if (level.Value.volume == profile.MaxVolume)
 								volumeColor = highestVolumeColor;
@@ -1972,7 +1972,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					}
 				}
 
-				if (tpoValueArea && tpoValueAreaPlotStyle != 0)
+				if (tpoValueArea && tpoValueAreaPlotStyle != tpoProfileValueAreaPlotStyle.Lines)
 				{
 					top = chartScale.GetYByValue(profile.ValueAreaHigh);
 					bottom = chartScale.GetYByValue(profile.ValueAreaLow);
@@ -2121,21 +2121,21 @@ namespace NinjaTrader.NinjaScript.Indicators
 	    /// </summary>
 	    private class Profile
 	    {
-			private int timeProfileDuration;
+			private int initialBalanceDuration;
 
 	        /// <summary>
 	        /// DateMax starts equal to DateMin, so callers must set it right after construction.
 	        /// TotalBars starts at -1 so that the first-tick increment turns the opening bar into
 	        /// bar 0.
 	        /// </summary>
-	        public Profile(DateTime dateMin, double tpoTrimPrice, int timeProfileDuration, double open, double high, double low, double close)
+	        public Profile(DateTime dateMin, double tpoTrimPrice, int initialBalanceDuration, double open, double high, double low, double close)
 	        {
 	            this.DateMin = dateMin;
 	            DateMax = dateMin;
 				TotalBars = -1;
 				
 	            this.TPOTrimPrice = tpoTrimPrice;
-	            this.timeProfileDuration = timeProfileDuration;
+	            this.initialBalanceDuration = initialBalanceDuration;
 	            this.Open = open;
 	            // The range bounds start at the unbucketed close. They only become row keys once
 	            // addTPO widens them with bucketed prices.
@@ -2227,7 +2227,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// While TotalBars is below the initial-balance duration, the IB bounds follow the
 				// running high and low. After that they stay frozen. TotalBars starts at -1 and
 				// the first bar makes it 0, so a duration of 2 covers bars 0 and 1.
-				if (TotalBars < timeProfileDuration)
+				if (TotalBars < initialBalanceDuration)
 				{
 					InitialBalanceHigh = High;
 					InitialBalanceLow = Low;
@@ -2380,7 +2380,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// Bar indices are absolute chart bar numbers, so the first bar after the initial
 				// balance is StartIndex plus the duration. Letters from that bar onward count as
 				// late prints.
-				int firstPeriodAfterBalance = StartIndex + timeProfileDuration;
+				int firstPeriodAfterBalance = StartIndex + initialBalanceDuration;
 				int singleHighCount = 0;
 				int doubleHighCount = 0;
 				bool bodyReached = false;
