@@ -22,14 +22,13 @@ namespace NinjaTrader.NinjaScript.MarketAnalyzerColumns
 			// Locks the shared script list while the helper is built and registered.
 			lock (NinjaScripts)
 			{
-				NinjaTrader.NinjaScript.Indicators.Indicator created =
+				indicator =
 					new NinjaTrader.NinjaScript.Indicators.Indicator();
 				// Copies the column's current flag before the helper is parented, so the helper
 				// starts with the same setting.
-				created.IsDataSeriesRequired = IsDataSeriesRequired;
-				created.Parent = this;
-				indicator = created;
-				NinjaScripts.Add(created);
+				indicator.IsDataSeriesRequired = IsDataSeriesRequired;
+				indicator.Parent = this;
+				NinjaScripts.Add(indicator);
 			}
 		}
 
