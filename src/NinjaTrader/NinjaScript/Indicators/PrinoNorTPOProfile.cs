@@ -1455,13 +1455,13 @@ namespace NinjaTrader.NinjaScript.Indicators
 					// Without tick replay, bar volume is spread evenly over every tick from low to
 					// high. Example: range 2.0 at TickSize 0.25 is 9 ticks, so volume 900 puts 100
 					// on each tick. Several ticks fall into each bucketed row.
-					var numberOfBidAskRanges = 1d + (High[0] - Low[0]) / TickSize;
-					var barVolume = ((double) Volume[0])/ numberOfBidAskRanges;
+					var totalTickCount = 1d + (High[0] - Low[0]) / TickSize;
+					var volumePerTick = Volume[0] / totalTickCount;
 
 					for (var tick = Low[0]; tick <= High[0]; tick += TickSize )
 					{
 						var trimmedTick = GetTrimmedPrice(tick);
-						profiles[profiles.Count-1].incrementVolume(trimmedTick, barVolume);
+						profiles[profiles.Count-1].incrementVolume(trimmedTick, volumePerTick);
 					}
 
 					profiles[profiles.Count-1].setVolume( Volume[0] );
